@@ -1,0 +1,46 @@
+using Quadabex.Library.Datastore.Repository;
+using System.Linq;
+using System.Text;
+using static Quadabex.Library.IoHelper;
+
+namespace Quadabex.Library.Mobile.Model
+{
+    /// <summary>
+    /// Settings stored by Name; Name is the duplicate key, Name and Value are written.
+    /// </summary>
+    public class SettingsRepository : RepositoryBase<Settings>, IRepositoryBase<Settings>, IRepositoryBaseAppExtension
+    {
+        public SettingsRepository(DatabaseHelper databaseHelper) : base(databaseHelper, "tblSettings",
+                            $"{nameof(Settings.Name)}, {nameof(Settings.Value)}", $"{nameof(Settings.Name)}")
+        { }
+
+        /// <summary>
+        /// Existing Name returns its Id without changing Value.
+        /// </summary>
+        public int Add(string name, string value) => Add(new Settings { Name = name, Value = value }, true);
+        public int Update(string name, string value) => Update(new Settings { Name = name, Value = value });
+
+        /// <summary>
+        /// Missing setting yields an empty string, not null.
+        /// </summary>
+        public string GetValue(string name) => Get(s => s.Name.EqualsIgnoreCase(name))?.FirstOrDefault()?.Value ?? "";
+
+        /// <summary>
+        /// Only version 0 or lower creates the table; higher versions return an empty script.
+        /// </summary>
+        public string SchemaScript(int databaseVersion)
+        {
+            var sb = new StringBuilder();
+            if (databaseVersion <= 0)
+            {
+                sb.Append($@"CREATE TABLE [{_tableName}] (
+	                                [Id]	INTEGER NOT NULL UNIQUE,
+	                                [Name]  TEXT,
+                                    [Value] TEXT,
+	                                PRIMARY KEY([Id] AUTOINCREMENT)
+                                    );");
+            }
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,47 @@
+namespace Quadabex.Library;
+
+using global::System.Collections.Generic;
+using global::System.Collections.Specialized;
+using global::System.Configuration;
+using global::System.IO;
+using global::System.Linq;
+using global::System.Reflection;
+using global::System.Xml;
+
+#nullable enable
+
+public static class ConfigurationExtensions
+{
+    /// <summary>
+    /// Re-parses the raw section XML with NameValueSectionHandler, for sections declared with that
+    /// handler that cannot be read as typed sections.
+    /// </summary>
+    public static NameValueCollection GetSectionAsNameValueCollection( this Configuration config, string sectionName)
+    {
+        var sectionXml = config.GetSection(sectionName).SectionInformation.GetRawXml();
+        var section = new XmlDocument();
+        section.Load( new StringReader( sectionXml));
+        // The as cast yields null when the handler returns anything other than a
+        // NameValueCollection.
+        return new NameValueSectionHandler().Create(null, null, section.DocumentElement) as NameValueCollection;
+    }
+
+    public static object GetSectionAsSectionHandler( this Configuration config, string sectionName)
+    {
+        var section = config.GetSection(sectionName);
+        var sectionXml = section.SectionInformation.GetRawXml();
+        var xmlDocument = new XmlDocument();
+        xmlDocument.Load(XmlReader.Create(new StringReader(sectionXml)));
+        var sectionTypeName = section.SectionInformation.Type;
+        var ifaceName = typeof(IConfigurationSectionHandler).Assembly.GetName().FullName;
+        return null;
+    }
+
+    /// <summary>
+    /// Turns the collection into key/value pairs, keeping the collection's order.
+    /// </summary>
+    public static IEnumerable<KeyValuePair<string, string>> ToEnumerable( this KeyValueConfigurationCollection config)
+    {
+        return config.Cast<KeyValueConfigurationElement>().Select(item => new KeyValuePair<string, string>(item.Key, item.Value));
+    }
+}
