@@ -57,15 +57,16 @@ namespace Quadabex.Library
                     break;
                 case DatabaseType.SqLite:
                 case DatabaseType.SqLiteDevice:
-                    // For both SQLite kinds only the first entry is used, as a connection string
-                    // or a file path; an empty array throws here.
+                case DatabaseType.SqlServer:
+                    // For both SQLite kinds and SqlServer only the first entry is used, as a
+                    // connection string or a file path; an empty array throws here.
                     _conStr = connectionstr.First();
                     break;
             }
         }
 
         /// <summary>
-        /// Types with no case here (Oracle, SqlServer, MongoDb) leave DbHelper null without any
+        /// Types with no case here (Oracle, MongoDb) leave DbHelper null without any
         /// error.
         /// </summary>
         protected void InitializeDbHelper()
@@ -84,6 +85,10 @@ namespace Quadabex.Library
                     // SqLiteDevice treats _conStr as a file path, since SqliteDeviceDbImpl builds
                     // its own "Data source" string.
                     DbHelper = new SqliteDeviceDbImpl(_conStr);
+                    break;
+
+                case DatabaseType.SqlServer:
+                    DbHelper = new SqlServerDbImpl(_conStr);
                     break;
             }
         }

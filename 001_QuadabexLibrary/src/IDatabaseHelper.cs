@@ -7,6 +7,8 @@ using SQLite;
 namespace Quadabex.Library
 {
     /// <summary>
+    /// Database access contract; SqliteConnection is what the SQLite-net repository uses for all
+    /// its queries.
     /// Each call opens and closes the shared connection itself, so callers should not open
     /// Connection beforehand.
     /// </summary>
@@ -43,11 +45,12 @@ namespace Quadabex.Library
         /// <summary>
         /// Executes ExecuteNonQuery
         /// </summary>
-        int ExecuteNonQuery(string commandtext, CommandType cType, List<CmdParameter> parameters = null, bool throwOnException = true);
+        int ExecuteNonQuery(string commandtext, CommandType cType = CommandType.Text, List<CmdParameter> parameters = null, bool throwOnException = true);
 
 
         /// <summary>
         /// Executes ExecuteScalar
+        /// The scalar result comes back as a string, whatever the column type.
         /// </summary>
         string ExecuteScalar(string queryOrProc, CommandType cType, List<CmdParameter> parameters = null);
 
@@ -60,6 +63,7 @@ namespace Quadabex.Library
 
         /// <summary>
         /// To extract data from the DB to table.
+        /// Both flags default off; the repository's Table property passes true for both.
         /// </summary>
         DbDataAdapter GetDataAdapterForTable(string tableName, bool fillCommands = false,
             bool forBulkInsert = false);
@@ -80,7 +84,7 @@ namespace Quadabex.Library
         /// <summary>
         /// Retrieve DataRow from database
         /// </summary>     
-        List<DataRow> RetrieveDataRowFromDB(string queryOrProc, CommandType cType, List<CmdParameter> parameters = null);
+        List<DataRow> RetrieveDataRowFromDB(string queryOrProc, CommandType cType = CommandType.Text, List<CmdParameter> parameters = null);
 
         /// <summary>
         /// Inserts every row of dt into tableName.

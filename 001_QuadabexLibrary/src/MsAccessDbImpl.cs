@@ -1,4 +1,4 @@
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Data;

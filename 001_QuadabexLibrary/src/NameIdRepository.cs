@@ -1,12 +1,10 @@
 using Dapper;
 using Quadabex.Library.Extended;
 using Quadabex.Library.Extended.Helpers;
-using Quadabex.Library.Extended.Interfaces;
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using OpenLinqExtension;
 namespace Quadabex.Library
 {
     /// <summary>

@@ -1,12 +1,10 @@
 using Dapper;
-using Quadabex.Library.Datastore.Interfaces;
 using Quadabex.Library.Extended;
 using Quadabex.Library.Extended.Helpers;
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using OpenLinqExtension;
 using System.Linq.Expressions;
 using Quadabex.Library.Datastore.Repository;
 

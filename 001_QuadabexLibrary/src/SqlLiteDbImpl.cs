@@ -1,5 +1,5 @@
 using Quadabex.Library.Extended;
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,7 +1,7 @@
 using Dapper;
 using Quadabex.Library.Extended;
 using Quadabex.Library.Extended.Helpers;
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using Microsoft.Data.Sqlite;
-using PjUtility.Runtime;
+using static Quadabex.Library.PjUtility.Runtime;
 using SQLite;
 
 namespace Quadabex.Library

@@ -42,7 +42,7 @@ namespace Quadabex.Library.Mobile.Sqlite
             repoExtensions = new List<IRepositoryBaseAppExtension>();
 
             sqliteFileHelper = Xamarin.Forms.DependencyService.Get<DeviceDependency.ISqlitHelper>();
-            _dbHelper = new DatabaseHelper(DatabaseHelper.DatabaseType.Sqlite,
+            _dbHelper = new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite,
                 sqliteFileHelper.PlatformDatabasePath);
             SettingsRepository = new Model.SettingsRepository(_dbHelper);
             // The settings repository must be collected so its own schema script runs, otherwise
@@ -60,7 +60,7 @@ namespace Quadabex.Library.Mobile.Sqlite
             repoExtensions = new List<IRepositoryBaseAppExtension>();
 
             sqliteFileHelper = sqlitHelper ?? Xamarin.Forms.DependencyService.Get<DeviceDependency.ISqlitHelper>();
-            _dbHelper = dbHelper != null ? dbHelper : new DatabaseHelper(DatabaseHelper.DatabaseType.Sqlite,
+            _dbHelper = dbHelper != null ? dbHelper : new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite,
                 sqliteFileHelper.PlatformDatabasePath);
             SettingsRepository = new Model.SettingsRepository(_dbHelper);
             CollectRepository(SettingsRepository);
@@ -144,7 +144,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                         // Version 0 asks each module for its full create script; this runs before
                         // the version row is added because that row needs the settings table.
                         repoExtensions.Iter(f=> _dbHelper.DbHelper.ExecuteNonQuery(f.SchemaScript(0),
-                            commandType: CommandType.Text));
+                            cType: CommandType.Text));
                         
                         // Stored as text; a fresh schema is always version 1, so later starts take
                         // the upgrade path with dbVer 1.
@@ -162,7 +162,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                                 var schemaScript = item.SchemaScript(dbVer);
                                  if (schemaScript.HasValue())
                                     _dbHelper.DbHelper.ExecuteNonQuery(schemaScript,
-                                        commandType: CommandType.Text);
+                                        cType: CommandType.Text);
                             }
                         }
                        

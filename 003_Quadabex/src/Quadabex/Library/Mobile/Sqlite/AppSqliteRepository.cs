@@ -36,7 +36,7 @@ namespace Quadabex.Library.Mobile.Sqlite
             repoExtensions = new List<IRepositoryBaseAppExtension>();
 
             sqliteFileHelper = Xamarin.Forms.DependencyService.Get<DeviceDependency.ISqlitHelper>();
-            _dbHelper = new DatabaseHelper(DatabaseHelper.DatabaseType.Sqlite,
+            _dbHelper = new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite,
                 sqliteFileHelper.PlatformDatabasePath);
             SettingsRepository = new Model.SettingsSqliteRepository(_dbHelper);
             // Collected so the settings table is created along with the module schemas on first
@@ -54,7 +54,7 @@ namespace Quadabex.Library.Mobile.Sqlite
             repoExtensions = new List<IRepositoryBaseAppExtension>();
 
             sqliteFileHelper = sqlitHelper ?? Xamarin.Forms.DependencyService.Get<DeviceDependency.ISqlitHelper>();
-            _dbHelper = dbHelper != null ? dbHelper : new DatabaseHelper(DatabaseHelper.DatabaseType.Sqlite,
+            _dbHelper = dbHelper != null ? dbHelper : new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite,
                 sqliteFileHelper.PlatformDatabasePath);
             SettingsRepository = new Model.SettingsSqliteRepository(_dbHelper);
             CollectRepository(SettingsRepository);
@@ -137,7 +137,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                         // Create scripts run before the version row is written, since that row
                         // lives in the settings table they create.
                         repoExtensions.Iter(f=> _dbHelper.DbHelper.ExecuteNonQuery(f.SchemaScript(0),
-                            commandType: CommandType.Text));
+                            cType: CommandType.Text));
                         
                         // A new schema always starts at version 1.
                         SettingsRepository.Add("DatabaseVersion", "1");
@@ -153,7 +153,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                                 var schemaScript = item.SchemaScript(dbVer);
                                  if (schemaScript.HasValue())
                                     _dbHelper.DbHelper.ExecuteNonQuery(schemaScript,
-                                        commandType: CommandType.Text);
+                                        cType: CommandType.Text);
                             }
                         }
                        

@@ -1,0 +1,51 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Quadabex.Library;
+using Xunit;
+
+namespace Quadabex.Library.Tests
+{
+    /// <summary>
+    /// MS Access through ODBC, on the stand-in driver that stubs/msaccess-odbc/install.sh registers.
+    /// </summary>
+    public class MsAccessTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "qtest-" + Guid.NewGuid().ToString("N"));
+        private readonly IDatabaseHelper _db;
+
+        public MsAccessTests()
+        {
+            Directory.CreateDirectory(_folder);
+            var file = Path.Combine(_folder, "access.mdb");
+            // The stand-in driver's file is an SQLite file.
+            new DatabaseHelper(DatabaseHelper.DatabaseType.SqLiteDevice, file).DbHelper.ExecuteNonQuery(
+                "CREATE TABLE People (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Age INTEGER)");
+            _db = new DatabaseHelper(DatabaseHelper.DatabaseType.MsAccess, file, "admin", "").DbHelper;
+        }
+
+        public void Dispose() => Directory.Delete(_folder, true);
+
+        [Fact]
+        public void CommandsAndReadsRunThroughOdbc()
+        {
+            Assert.True(_db.CanConnect);
+            Assert.Equal(1, _db.ExecuteNonQuery("INSERT INTO People (Name, Age) VALUES ('Ann', 30)"));
+            Assert.Equal("30", _db.ExecuteScalar("SELECT Age FROM People WHERE Name = 'Ann'", CommandType.Text));
+            Assert.Equal("Ann", _db.RetrieveDataRowFromDB("SELECT * FROM People").Single()["Name"]);
+            Assert.Equal(new[] { "Ann" }, _db.RetrieveDataFromDataTable(_db.FillData("SELECT Name FROM People"), "Name"));
+        }
+
+        [Fact]
+        public void BulkInsertWritesEveryRowThroughTheAdapter()
+        {
+            var schema = _db.GetSchemaForTable("People");
+            Assert.True(schema.Columns["Id"].AutoIncrement);
+            schema.Rows.Add(null, "O'Neil", 40);
+            schema.Rows.Add(null, "Bo", 50);
+            _db.BulkInsert(schema, "People");
+            Assert.Equal(new[] { "O'Neil", "Bo" }, _db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
+        }
+    }
+}
