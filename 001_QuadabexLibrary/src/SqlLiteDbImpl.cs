@@ -28,9 +28,9 @@ namespace Quadabex.Library
         {
             get
             {
-                // The async connection is built only on first access and reused afterwards, from
-                // the same connection string as the ADO.NET connection.
-                if (_sqliteConnection == null) _sqliteConnection = new SQLite.SQLiteAsyncConnection(_connectionString, true);
+                // The async connection is built only on first access and reused afterwards, on
+                // the same database file as the ADO.NET connection.
+                if (_sqliteConnection == null) _sqliteConnection = new SQLite.SQLiteAsyncConnection(_dbFilePath, true);
                 return _sqliteConnection;
             }
         }

@@ -83,8 +83,14 @@ namespace Quadabex.Library
             DataAdapter = dataAdapter;
         }
 
+        /// <summary>
+        /// The base class sets Size 0, which SqliteParameter takes as a length that cuts text to
+        /// nothing; the type and length are left to the value instead.
+        /// </summary>
         protected override void ApplyParameterInfo(DbParameter parameter, DataRow row, StatementType statementType, bool whereClause)
         {
+            parameter.ResetDbType();
+            parameter.Size = -1;
         }
 
         protected override string GetParameterName(int parameterOrdinal) => "@p" + parameterOrdinal;

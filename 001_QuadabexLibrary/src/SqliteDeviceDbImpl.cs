@@ -64,6 +64,8 @@ namespace Quadabex.Library
             // Delete previous existing database file. 
             if (_createNew && File.Exists(_dbFilePath))
             {
+                // A pooled connection would keep the deleted file open and be handed out again.
+                SqliteConnection.ClearPool(sqlConnection);
                 File.Delete(_dbFilePath);
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Quadabex.Library;
 using Xunit;
 
@@ -12,17 +13,63 @@ namespace Quadabex.Library.Tests
 
         public void Dispose() => Directory.Delete(_folder, true);
 
-        [Fact]
-        public void SqLiteCreatesTheFileInANewFolderAndRunsCommands()
+        [Theory]
+        [InlineData(DatabaseHelper.DatabaseType.SqLite)]
+        [InlineData(DatabaseHelper.DatabaseType.SqLiteDevice)]
+        public void HelperCreatesTheFileAndRunsEveryJob(DatabaseHelper.DatabaseType type)
         {
+            Directory.CreateDirectory(_folder);
             var file = Path.Combine(_folder, "new", "data.db");
-            var db = new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite, file).DbHelper;
+            if (type == DatabaseHelper.DatabaseType.SqLiteDevice) Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var db = new DatabaseHelper(type, file).DbHelper;
 
             Assert.True(File.Exists(file));
             Assert.True(db.CanConnect);
-            db.ExecuteNonQuery("CREATE TABLE People (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT)");
-            Assert.Equal(1, db.ExecuteNonQuery("INSERT INTO People (Name) VALUES ('Ann')"));
-            Assert.Equal("1", db.ExecuteScalar("SELECT count(*) FROM People", CommandType.Text));
+            db.ExecuteNonQuery("CREATE TABLE People (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Age INTEGER)");
+            Assert.Equal(1, db.ExecuteNonQuery("INSERT INTO People (Name, Age) VALUES ('Ann', 30)"));
+            Assert.Equal("30", db.ExecuteScalar("SELECT Age FROM People", CommandType.Text));
+            Assert.Equal("", db.ExecuteScalar("SELECT Age FROM People WHERE Id = 99", CommandType.Text));
+            Assert.Equal("Ann", db.RetrieveDataRowFromDB("SELECT * FROM People").Single()["Name"]);
+            Assert.Equal(new[] { "Ann" }, db.RetrieveDataFromDataTable(db.FillData("SELECT Name FROM People"), "Name"));
+
+            var schema = db.GetSchemaForTable("People");
+            Assert.Equal(new[] { "Id", "Name", "Age" }, schema.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Empty(schema.Rows);
+            var adapter = db.GetDataAdapterForTable("People", true);
+            Assert.NotNull(adapter.UpdateCommand);
+            Assert.NotNull(adapter.DeleteCommand);
+            Assert.Null(db.GetDataAdapterForTable("People", true, true).UpdateCommand);
+
+            schema.Rows.Add(null, "O'Neil", 40);
+            schema.Rows.Add(null, "Bo", DBNull.Value);
+            db.BulkInsert(schema, "People");
+            Assert.Equal(new[] { "Ann", "O'Neil", "Bo" }, db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
+
+            // The SQLite-net connection works on the same file.
+            Assert.Equal(3, db.SqliteConnection.ExecuteScalarAsync<int>("SELECT count(*) FROM People").Result);
+        }
+
+        [Fact]
+        public void DeviceHelperWithCreateNewStartsFromAnEmptyFile()
+        {
+            Directory.CreateDirectory(_folder);
+            var file = Path.Combine(_folder, "device.db");
+            new SqliteDeviceDbImpl(file).ExecuteNonQuery("CREATE TABLE T (Id INTEGER)");
+
+            var db = new SqliteDeviceDbImpl(file, true);
+
+            Assert.Equal("0", db.ExecuteScalar("SELECT count(*) FROM sqlite_master", CommandType.Text));
+        }
+
+        [Fact]
+        public void FailedCommandsThrowOrGiveMinusOne()
+        {
+            var db = new DatabaseHelper(DatabaseHelper.DatabaseType.SqLite, Path.Combine(_folder, "f.db")).DbHelper;
+
+            Assert.Equal(-1, db.ExecuteNonQuery("INSERT INTO Missing VALUES (1)", CommandType.Text, null, false));
+            Assert.ThrowsAny<Exception>(() => db.ExecuteNonQuery("INSERT INTO Missing VALUES (1)"));
+            Assert.Equal("Not able to connect to DB", Assert.ThrowsAny<Exception>(() => db.ExecuteScalar("SELECT x FROM Missing", CommandType.Text)).Message);
+            Assert.True(db.CanConnect);
         }
     }
 }

@@ -142,9 +142,11 @@ namespace Quadabex.Library.Datastore.Repository
                 insertQry = $"INSERT INTO {_tableName} (" +
                             $"{string.Join(",", _insertColumnCollection.Select(s => $"{s}"))}) " +
                             $"VALUES ({string.Join(", ", _insertColumnCollection.Select(s => "?"))})";
-                // Id is set to the value ExecuteAsync returns.
-                data.Id = Task.Run(() => _dbHelper.DbHelper.SqliteConnection.ExecuteAsync(insertQry,
-                    TransformFromObject(data, _insertColumnCollection))).Result;
+                // ExecuteAsync returns the number of rows changed, so the new row's id is read
+                // after the insert.
+                Task.Run(() => _dbHelper.DbHelper.SqliteConnection.ExecuteAsync(insertQry,
+                    TransformFromObject(data, _insertColumnCollection))).Wait();
+                data.Id = Task.Run(() => _dbHelper.DbHelper.SqliteConnection.ExecuteScalarAsync<int>($"SELECT Max(Id) FROM {_tableName}")).Result;
                 return data.Id;
             }
             return exists.First().Id;
