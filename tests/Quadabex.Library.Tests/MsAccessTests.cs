@@ -33,6 +33,8 @@ namespace Quadabex.Library.Tests
             Assert.True(_db.CanConnect);
             Assert.Equal(1, _db.ExecuteNonQuery("INSERT INTO People (Name, Age) VALUES ('Ann', 30)"));
             Assert.Equal("30", _db.ExecuteScalar("SELECT Age FROM People WHERE Name = 'Ann'", CommandType.Text));
+            // No row: the scalar is null and the reader fallback finds nothing either.
+            Assert.Equal("", _db.ExecuteScalar("SELECT Age FROM People WHERE Name = 'Zed'", CommandType.Text));
             Assert.Equal("Ann", _db.RetrieveDataRowFromDB("SELECT * FROM People").Single()["Name"]);
             Assert.Equal(new[] { "Ann" }, _db.RetrieveDataFromDataTable(_db.FillData("SELECT Name FROM People"), "Name"));
         }
@@ -46,6 +48,23 @@ namespace Quadabex.Library.Tests
             schema.Rows.Add(null, "Bo", 50);
             _db.BulkInsert(schema, "People");
             Assert.Equal(new[] { "O'Neil", "Bo" }, _db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
+            Assert.NotNull(_db.GetDataAdapterForTable("People", true).UpdateCommand);
+        }
+
+        [Fact]
+        public void AMissingFileIsRefusedBeforeTheDriverIsAsked()
+        {
+            var error = Assert.Throws<Exception>(() => new DatabaseHelper(DatabaseHelper.DatabaseType.MsAccess, Path.Combine(_folder, "none.accdb"), "", ""));
+            Assert.StartsWith("The specified file does not exists", error.Message);
+        }
+
+        [Fact]
+        public void SqlServerIsJoinedToDatabaseHelper()
+        {
+            // No SQL Server runs here: the implementation opens its connection in the constructor,
+            // so reaching it shows as the client's error for a closed port on this machine.
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => new DatabaseHelper(DatabaseHelper.DatabaseType.SqlServer,
+                "Data Source=tcp:127.0.0.1,1;Connect Timeout=3;User Id=sa;Password=none;Pooling=false"));
         }
     }
 }
