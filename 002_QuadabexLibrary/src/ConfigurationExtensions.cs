@@ -34,7 +34,12 @@ public static class ConfigurationExtensions
         xmlDocument.Load(XmlReader.Create(new StringReader(sectionXml)));
         var sectionTypeName = section.SectionInformation.Type;
         var ifaceName = typeof(IConfigurationSectionHandler).Assembly.GetName().FullName;
-        return null;
+        // A .NET Framework assembly name such as "System" does not load here; the handler of that
+        // name is then taken from the assembly that holds IConfigurationSectionHandler.
+        var handlerType = global::System.Type.GetType(sectionTypeName)
+            ?? global::System.Type.GetType(sectionTypeName.Split(',')[0].Trim() + ", " + ifaceName, true)!;
+        var handler = (IConfigurationSectionHandler)global::System.Activator.CreateInstance(handlerType)!;
+        return handler.Create(null, null, xmlDocument.DocumentElement);
     }
 
     /// <summary>
