@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using SQLite;
 
 namespace Quadabex.Library
@@ -19,25 +18,7 @@ namespace Quadabex.Library
         /// </summary>
         public void BulkInsert(DataTable dt, string tableName)
         {
-            DbCommand insertCommand = GetDataAdapterForTable(tableName, true, true).InsertCommand;
-            _msaccessConnection.Open();
-            try
-            {
-                using (var transaction = _msaccessConnection.BeginTransaction())
-                {
-                    insertCommand.Transaction = transaction;
-                    foreach (DataRow row in dt.Rows)
-                    {
-                        foreach (DbParameter parameter in insertCommand.Parameters) parameter.Value = row[parameter.SourceColumn];
-                        insertCommand.ExecuteNonQuery();
-                    }
-                    transaction.Commit();
-                }
-            }
-            finally
-            {
-                _msaccessConnection.Close();
-            }
+            RowInserter.InsertEveryRow(_msaccessConnection, GetDataAdapterForTable(tableName, true, true).InsertCommand, dt);
         }
     }
 }

@@ -38,25 +38,7 @@ namespace Quadabex.Library
         /// </summary>
         public void BulkInsert(DataTable dt, string tableName)
         {
-            DbCommand insertCommand = GetDataAdapterForTable(tableName, true, true).InsertCommand;
-            _sqlConnection.Open();
-            try
-            {
-                using (var transaction = _sqlConnection.BeginTransaction())
-                {
-                    insertCommand.Transaction = transaction;
-                    foreach (DataRow row in dt.Rows)
-                    {
-                        foreach (DbParameter parameter in insertCommand.Parameters) parameter.Value = row[parameter.SourceColumn];
-                        insertCommand.ExecuteNonQuery();
-                    }
-                    transaction.Commit();
-                }
-            }
-            finally
-            {
-                _sqlConnection.Close();
-            }
+            RowInserter.InsertEveryRow(_sqlConnection, GetDataAdapterForTable(tableName, true, true).InsertCommand, dt);
         }
     }
 
