@@ -55,11 +55,14 @@ namespace Quadabex.Library
 
     /// <summary>
     /// Builds the insert, update and delete commands of a SqliteDataAdapter from its select.
+    /// Update and delete find the row by its key alone, because SqliteParameter ignores
+    /// SourceVersion and would compare the other columns with their changed values.
     /// </summary>
     public class SqliteCommandBuilder : DbCommandBuilder
     {
         public SqliteCommandBuilder(SqliteDataAdapter dataAdapter)
         {
+            ConflictOption = ConflictOption.OverwriteChanges;
             QuotePrefix = "[";
             QuoteSuffix = "]";
             DataAdapter = dataAdapter;

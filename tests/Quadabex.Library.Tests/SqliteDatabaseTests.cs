@@ -45,8 +45,17 @@ namespace Quadabex.Library.Tests
             db.BulkInsert(schema, "People");
             Assert.Equal(new[] { "Ann", "O'Neil", "Bo" }, db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
 
+            // The adapter writes a changed row and a deleted row back.
+            adapter.SelectCommand.CommandText = "SELECT * FROM People ORDER BY Id";
+            var people = new DataTable();
+            adapter.Fill(people);
+            people.Rows[0]["Name"] = "Anna";
+            people.Rows[1].Delete();
+            adapter.Update(people);
+            Assert.Equal(new[] { "Anna", "Bo" }, db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
+
             // The SQLite-net connection works on the same file.
-            Assert.Equal(3, db.SqliteConnection.ExecuteScalarAsync<int>("SELECT count(*) FROM People").Result);
+            Assert.Equal(2, db.SqliteConnection.ExecuteScalarAsync<int>("SELECT count(*) FROM People").Result);
         }
 
         [Fact]
