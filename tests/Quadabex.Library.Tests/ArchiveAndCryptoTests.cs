@@ -31,6 +31,8 @@ namespace Quadabex.Library.Tests
 
             IoHelperExtended.CompressFolder(_source, zip, "pa55");
 
+            using (var entries = Ionic.Zip.ZipFile.Read(zip))
+                Assert.All(entries.Where(e => !e.IsDirectory), e => Assert.Equal(Ionic.Zip.EncryptionAlgorithm.WinZipAes256, e.Encryption));
             Assert.Contains("sub/b.txt", IoHelperExtended.CompressedFileEntries(zip));
             Assert.ThrowsAny<Exception>(() => IoHelperExtended.DeCompress(zip, "wrong"));
             var output = IoHelperExtended.DeCompress(zip, "pa55");

@@ -33,6 +33,8 @@ public class IoHelperExtended
         }
         PjUtility.Runtime.Logger.Log($"Compressing {sourceFolder} to {zipFilePath}");
         using ZipFile zip = new();
+        // AES-256 instead of the default legacy zip encryption, which is easily broken.
+        zip.Encryption = EncryptionAlgorithm.WinZipAes256;
         zip.Password = password;
         // Favours speed over size.
         zip.CompressionLevel = global::Ionic.Zlib.CompressionLevel.BestSpeed;
@@ -42,10 +44,10 @@ public class IoHelperExtended
 
     public static IEnumerable<string> CompressedFileEntries( string zipFilePath)
     {
-        // A missing file, or an extension without "zip" in it, gives an empty list instead of an
-        // exception.
+        // A missing file, or an extension without "zip" in it (in any case), gives an empty list
+        // instead of an exception.
         if (!File.Exists(zipFilePath)) return Enumerable.Empty<string>();
-        if (!Path.GetExtension(zipFilePath).Contains("zip")) return Enumerable.Empty<string>();
+        if (!Path.GetExtension(zipFilePath).Contains("zip", StringComparison.OrdinalIgnoreCase)) return Enumerable.Empty<string>();
         using var zip = ZipFile.Read(zipFilePath);
         return zip.EntryFileNames;
     }
@@ -82,12 +84,12 @@ public class IoHelperExtended
         using FileStream outfile = new(outFolder, FileMode.Create);
         try
         {
-            // Decompression errors are logged and swallowed, so the path is returned even when the
-            // output is incomplete.
+            // Decompression errors are logged and rethrown, so no incomplete output is returned as
+            // a result.
             BZip2.Decompress(fs, outfile, isStreamOwner: true);
 
         }
-        catch (Exception ex) { PjUtility.Log(ex.Message); }
+        catch (Exception ex) { PjUtility.Log(ex.Message); throw; }
         return outFolder;
     }
 
