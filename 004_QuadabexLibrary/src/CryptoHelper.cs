@@ -50,7 +50,7 @@ namespace Quadabex.Library
         /// </summary>
         public static string Decrypt(string encryptedText, string key = __KEY, string iv = __IV)
         {
-            byte[] keyBytes = Encoding.ASCII.GetBytes(iv);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(iv);
             byte[] encryptedTextBytes = Convert.FromBase64String(encryptedText);
             byte[] _key = new PasswordDeriveBytes(key, null).GetBytes(32);
 
