@@ -101,6 +101,8 @@ namespace Quadabex.Library
             {
                 // A CommandTimeout of 0 means no time limit, so a blocked statement waits forever.
                 var command = new OdbcCommand(commandtext, _msaccessConnection) { CommandTimeout = 0 };
+                // ODBC binds the values to the ? placeholders by position, in the list's order.
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -151,6 +153,7 @@ namespace Quadabex.Library
                 var strOutput = string.Empty;
 
                 var command = new OdbcCommand(queryOrProc, _msaccessConnection) { CommandTimeout = 0 };
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -169,9 +172,9 @@ namespace Quadabex.Library
 
                 try
                 {
-                    // ExecuteScalar returns null for an empty result, so ToString throws and
-                    // control goes to the reader fallback below.
-                    strOutput = command.ExecuteScalar().ToString();
+                    // An empty result, or a statement that returns no rows, gives null and so an
+                    // empty string; only a failing ExecuteScalar goes to the reader fallback below.
+                    strOutput = command.ExecuteScalar()?.ToString() ?? string.Empty;
                 }
                 catch (Exception ex)
                 {
@@ -272,22 +275,26 @@ namespace Quadabex.Library
         {
             var dt = new DataTable();
 
-            // The connection is not closed in a finally block, so a FillSchema failure leaves it
-            // open.
+            // The connection is closed in a finally block, so a FillSchema failure does not leave
+            // it open.
             _msaccessConnection.Open();
-
-            da.FillSchema(dt, SchemaType.Source);
-
-            _msaccessConnection.Close();
+            try
+            {
+                da.FillSchema(dt, SchemaType.Source);
+            }
+            finally
+            {
+                _msaccessConnection.Close();
+            }
 
             return dt;
         }
 
         public DataTable GetSchemaForTable(string tableName)
         {
-            // Builds the update and delete commands even though only the schema is read, so a
-            // keyless table may fail here.
-            DbDataAdapter dataAdapter = GetDataAdapterForTable(tableName, true);
+            // Only the select is needed to read the schema, so no commands are built and a keyless
+            // table works too.
+            DbDataAdapter dataAdapter = GetDataAdapterForTable(tableName);
 
             return GetSchemaForTable(dataAdapter);
         }
@@ -313,6 +320,7 @@ namespace Quadabex.Library
                     Connection = _msaccessConnection,
                     CommandText = queryOrProc
                 };
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {

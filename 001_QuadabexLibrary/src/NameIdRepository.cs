@@ -70,12 +70,9 @@ namespace Quadabex.Library
 
                 expanded.Iter(d =>
                 {
-                    // FirstOrDefault returns null when an exported name has no local row, and
-                    // reading .Id then throws; every exported name has to exist locally before the
-                    // mapping is built.
-                    _entityMapperBetweenServer.AddOrUpdate(d.Id, dataStore.
-                        Where(e => e.Name == d.Name).
-                        FirstOrDefault().Id);
+                    // An exported name with no local row is left out of the map.
+                    var local = dataStore.Where(e => e.Name == d.Name).FirstOrDefault();
+                    if (local != null) _entityMapperBetweenServer.AddOrUpdate(d.Id, local.Id);
                 });
             }
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -267,14 +268,14 @@ namespace Quadabex.Library
 
         public virtual IEnumerable<T> Find(T data)
         {
-            if (_findColumnCollection.Any(a => GetPropertyValue(data, a, true, "'") == null))
+            if (_findColumnCollection.Any(a => data.GetPropertyValue<object>(a) == null))
             {
                 throw new Exception("All the specified find column should have a value");
             }
 
             if (_dbHelper.DbHelper.DatabaseType == DatabaseType.SqLite)
             {
-                var findStatement = "Select * from " + _tableName + " where " + string.Join(" AND ", _findColumnCollection.Select(s => "(" + GetPropertyValue(data, s, true, "#") + " IS NULL OR " + s + " = " + GetPropertyValue(data, s, true, "#") + ")"));
+                var findStatement = "Select * from " + _tableName + " where " + string.Join(" AND ", _findColumnCollection.Select(s => "(" + GetPropertyValue(data, s, true, "'") + " IS NULL OR " + s + " = " + GetPropertyValue(data, s, true, "'") + ")"));
 
                 using (var database = _dbHelper.DbHelper.PipeOpenConnection())
                 {
@@ -307,17 +308,18 @@ namespace Quadabex.Library
                 case "String":
                     return "'" + data.GetPropertyValue<string>(propertyName)?.Replace("'", "''") + "'";
 
+                // Numbers take the invariant form, as SQL reads them whatever the machine's culture.
                 case "Double":
-                    return data.GetPropertyValue<double>(propertyName).ToString();
+                    return data.GetPropertyValue<double>(propertyName).ToString(CultureInfo.InvariantCulture);
 
                 case "Single":
-                    return data.GetPropertyValue<float>(propertyName).ToString();
+                    return data.GetPropertyValue<float>(propertyName).ToString(CultureInfo.InvariantCulture);
 
                 case "Boolean":
                     return string.Format("'{0}'", data.GetPropertyValue<bool>(propertyName));
 
                 case "Decimal":
-                    return data.GetPropertyValue<decimal>(propertyName).ToString();
+                    return data.GetPropertyValue<decimal>(propertyName).ToString(CultureInfo.InvariantCulture);
 
                 case "Int32":
                     return data.GetPropertyValue<int>(propertyName).ToString();

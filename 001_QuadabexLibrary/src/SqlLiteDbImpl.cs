@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -114,6 +115,7 @@ namespace Quadabex.Library
                 // CommandTimeout 0 means wait with no limit, so a locked database file blocks the
                 // caller until the lock clears.
                 SQLiteCommand cmd = new SQLiteCommand(commandtext, _sqlConnection) { CommandTimeout = 0 };
+                parameters?.ForEach(p => cmd.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -159,6 +161,7 @@ namespace Quadabex.Library
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(queryOrProc, _sqlConnection) { CommandTimeout = 0 };
+                parameters?.ForEach(p => cmd.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -219,6 +222,7 @@ namespace Quadabex.Library
                     Connection = _sqlConnection,
                     CommandText = queryOrProc
                 };
+                parameters?.ForEach(p => cmd.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -281,15 +285,21 @@ namespace Quadabex.Library
             DataTable dt = new DataTable();
 
             _sqlConnection.Open();
-            da.FillSchema(dt, SchemaType.Source);
-            _sqlConnection.Close();
+            try
+            {
+                da.FillSchema(dt, SchemaType.Source);
+            }
+            finally
+            {
+                _sqlConnection.Close();
+            }
 
             return dt;
         }
 
         public DataTable GetSchemaForTable(string tableName)
         {
-            return GetSchemaForTable(GetDataAdapterForTable(tableName, true));
+            return GetSchemaForTable(GetDataAdapterForTable(tableName));
         }
 
         /// <summary>
@@ -369,6 +379,9 @@ namespace Quadabex.Library
                     string insertCommand = da.InsertCommand.CommandText;
                     foreach (SQLiteParameter parameter in da.InsertCommand.Parameters)
                     {
+                        // Numbers are written in the invariant form, which SQLite stores as numbers;
+                        // dates keep the current culture, the connection's datetimeformat.
+                        var culture = row[parameter.SourceColumn] is DateTime ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
                         // Trying 'name,' first keeps a shorter parameter name from matching inside
                         // a longer one, e.g. @p1 inside @p10. The final parameter has no trailing
                         // comma, so the plain Replace handles it.
@@ -377,11 +390,11 @@ namespace Quadabex.Library
                             // Every value is written as quoted text with each ' doubled; a value
                             // O'Neil becomes 'O''Neil'. A DBNull value becomes '' instead of NULL.
                             insertCommand = insertCommand.Replace(parameter.ParameterName + ",",
-                            row[parameter.SourceColumn].ToString().Replace("'", "''").SurroundWith("'") + ",");
+                            Convert.ToString(row[parameter.SourceColumn], culture).Replace("'", "''").SurroundWith("'") + ",");
                         }
                         else
                         {
-                            insertCommand = insertCommand.Replace(parameter.ParameterName, row[parameter.SourceColumn].ToString().Replace("'", "''").SurroundWith("'"));
+                            insertCommand = insertCommand.Replace(parameter.ParameterName, Convert.ToString(row[parameter.SourceColumn], culture).Replace("'", "''").SurroundWith("'"));
                         }
                     }
                     insertCommand += ";";

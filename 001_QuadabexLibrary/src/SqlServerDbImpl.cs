@@ -13,8 +13,8 @@ namespace Quadabex.Library
 {
     /// <summary>
     /// Implements the shared data-access interface over a SQL Server connection string. Parameters
-    /// are passed only for stored procedures, whose output values are copied back to the caller's
-    /// list.
+    /// are passed for stored procedures and text commands; a stored procedure's output values are
+    /// copied back to the caller's list.
     /// </summary>
     public class SqlServerDbImpl : IDatabaseHelper, IDisposable
     {
@@ -86,8 +86,6 @@ namespace Quadabex.Library
                 {
                     case CommandType.StoredProcedure:
                         cmd.CommandType = CommandType.StoredProcedure;
-                        // Parameters are attached only to stored procedures; for text commands the
-                        // list is ignored.
                         AddParametersToCommand(cmd, parameters);
                         break;
 
@@ -97,6 +95,7 @@ namespace Quadabex.Library
 
                     default:
                         cmd.CommandType = CommandType.Text;
+                        AddParametersToCommand(cmd, parameters);
                         break;
                 }
 
@@ -140,17 +139,18 @@ namespace Quadabex.Library
 
                     default:
                         cmd.CommandType = CommandType.Text;
+                        AddParametersToCommand(cmd, parameters);
                         break;
                 }
 
                 _sqlConnection.Open();
                 string whatToReturn = string.Empty;
                 // A fallback that reads column 0 of the first row through a reader. It is used
-                // when ExecuteScalar returns null or throws, and leaves the result empty when
-                // there are no rows.
+                // when ExecuteScalar throws, and leaves the result empty when there are no rows.
+                // The reader is closed when it returns, so output parameters can be read after it.
                 Action dynEx = () =>
                 {
-                    SqlDataReader sqlResultReader = cmd.ExecuteReader();
+                    using SqlDataReader sqlResultReader = cmd.ExecuteReader();
                     if (sqlResultReader.HasRows)
                     {
                         while (sqlResultReader.Read())
@@ -167,9 +167,10 @@ namespace Quadabex.Library
                 };
                 try
                 {
-                    // A procedure may run twice this way, once for ExecuteScalar and again in the
-                    // reader fallback, so any side effects it has happen twice.
-                    if (cmd.ExecuteScalar() == null) dynEx();
+                    // A null result, no rows, gives an empty string. A procedure whose ExecuteScalar
+                    // throws runs again in the reader fallback, so side effects before the error
+                    // happen twice.
+                    whatToReturn = cmd.ExecuteScalar()?.ToString() ?? string.Empty;
                 }
                 catch (Exception e)
                 {
@@ -225,6 +226,7 @@ namespace Quadabex.Library
 
                     default:
                         cmd.CommandType = CommandType.Text;
+                        AddParametersToCommand(cmd, parameters);
                         break;
                 }
 
@@ -269,15 +271,21 @@ namespace Quadabex.Library
             DataTable dt = new DataTable();
 
             _sqlConnection.Open();
-            da.FillSchema(dt, SchemaType.Source);
-            _sqlConnection.Close();
+            try
+            {
+                da.FillSchema(dt, SchemaType.Source);
+            }
+            finally
+            {
+                _sqlConnection.Close();
+            }
 
             return dt;
         }
 
         public DataTable GetSchemaForTable(string tableName)
         {
-            return GetSchemaForTable(GetDataAdapterForTable(tableName, true));
+            return GetSchemaForTable(GetDataAdapterForTable(tableName));
         }
 
         public DbDataAdapter GetDataAdapterForTable(string tableName, bool fillCommands = false, bool forBulkInsert = false)
@@ -339,20 +347,24 @@ namespace Quadabex.Library
         /// </summary>
         public void BulkInsert(DataTable dt, string tableName)
         {
-            SqlBulkCopy bulkCopy = new SqlBulkCopy(_sqlConnection,
+            using SqlBulkCopy bulkCopy = new SqlBulkCopy(_sqlConnection,
                 SqlBulkCopyOptions.TableLock | SqlBulkCopyOptions.UseInternalTransaction,
                 null);
 
             bulkCopy.DestinationTableName = tableName;
 
             // The connection is opened here because SqlBulkCopy does not open one that is passed
-            // in. If WriteToServer throws, the connection is left open and the rows are not
+            // in. If WriteToServer throws, the connection is closed again and the rows are not
             // cleared.
             _sqlConnection.Open();
-
-            bulkCopy.WriteToServer(dt);
-
-            _sqlConnection.Close();
+            try
+            {
+                bulkCopy.WriteToServer(dt);
+            }
+            finally
+            {
+                _sqlConnection.Close();
+            }
 
             dt.Rows.Clear();
         }

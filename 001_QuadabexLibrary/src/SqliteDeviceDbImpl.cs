@@ -125,6 +125,7 @@ namespace Quadabex.Library
             try
             {
                 var command = new SqliteCommand(commandtext, _sqlConnection) { CommandTimeout = 0 };
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -171,6 +172,7 @@ namespace Quadabex.Library
             try
             {
                 var command = new SqliteCommand(queryOrProc, _sqlConnection) { CommandTimeout = 0 };
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -227,6 +229,7 @@ namespace Quadabex.Library
                     Connection = _sqlConnection,
                     CommandText = queryOrProc
                 };
+                parameters?.ForEach(p => command.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value));
 
                 switch (cType)
                 {
@@ -288,10 +291,14 @@ namespace Quadabex.Library
             var dt = new DataTable();
 
             _sqlConnection.Open();
-
-            da.FillSchema(dt, SchemaType.Source);
-
-            _sqlConnection.Close();
+            try
+            {
+                da.FillSchema(dt, SchemaType.Source);
+            }
+            finally
+            {
+                _sqlConnection.Close();
+            }
 
             return dt;
         }
@@ -299,8 +306,8 @@ namespace Quadabex.Library
         public DataTable GetSchemaForTable(string tableName)
         {
             // Relies on GetDataAdapterForTable being declared in another part of this partial
-            // class.
-            DbDataAdapter dataAdapter = GetDataAdapterForTable(tableName, true);
+            // class. Only the select is needed, so a table without a key works too.
+            DbDataAdapter dataAdapter = GetDataAdapterForTable(tableName);
 
             return GetSchemaForTable(dataAdapter);
         }

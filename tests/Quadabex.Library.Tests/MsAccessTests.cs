@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -37,6 +38,13 @@ namespace Quadabex.Library.Tests
             Assert.Equal("", _db.ExecuteScalar("SELECT Age FROM People WHERE Name = 'Zed'", CommandType.Text));
             Assert.Equal("Ann", _db.RetrieveDataRowFromDB("SELECT * FROM People").Single()["Name"]);
             Assert.Equal(new[] { "Ann" }, _db.RetrieveDataFromDataTable(_db.FillData("SELECT Name FROM People"), "Name"));
+            var ann = new List<CmdParameter> { new CmdParameter { Name = "name", Value = "Ann" } };
+            Assert.Equal(1, _db.ExecuteNonQuery("UPDATE People SET Age = 30 WHERE Name = ?", CommandType.Text, ann));
+            Assert.Equal("30", _db.ExecuteScalar("SELECT Age FROM People WHERE Name = ?", CommandType.Text, ann));
+            Assert.Single(_db.RetrieveDataRowFromDB("SELECT * FROM People WHERE Name = ?", CommandType.Text, ann));
+            // A statement run through ExecuteScalar runs once.
+            Assert.Equal("", _db.ExecuteScalar("INSERT INTO People (Name, Age) VALUES ('Cy', 20)", CommandType.Text));
+            Assert.Equal("1", _db.ExecuteScalar("SELECT count(*) FROM People WHERE Name = 'Cy'", CommandType.Text));
         }
 
         [Fact]
@@ -49,6 +57,8 @@ namespace Quadabex.Library.Tests
             _db.BulkInsert(schema, "People");
             Assert.Equal(new[] { "O'Neil", "Bo" }, _db.RetrieveDataRowFromDB("SELECT Name FROM People ORDER BY Id").Select(r => (string)r["Name"]));
             Assert.NotNull(_db.GetDataAdapterForTable("People", true).UpdateCommand);
+            _db.ExecuteNonQuery("CREATE TABLE Notes (Text TEXT)");
+            Assert.Equal("Text", _db.GetSchemaForTable("Notes").Columns.Cast<DataColumn>().Single().ColumnName);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -198,6 +199,47 @@ namespace Quadabex.Library.Tests
             Assert.Equal(2, target._entityMapperBetweenServer[1]);
             target.CustomEntityMapperBuilder(_folder, true);
             Assert.Equal(4, target._entityMapperBetweenServer[1]);
+
+            // An exported name with no local row is left out of the map.
+            target.Delete("4");
+            target.CustomEntityMapperBuilder(_folder, true);
+            Assert.Equal(new Dictionary<int, int> { [2] = 3, [3] = 1 }, target._entityMapperBetweenServer);
+            Assert.False(Directory.Exists(Path.Combine(_folder, "Names")));
+        }
+
+        public class Visit : IStoreBaseEntity
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+            public DateTime VisitDate { get; set; }
+            public double Price { get; set; }
+        }
+
+        [Fact]
+        public void DatesAreFoundAgainAndNumbersStayNumbersUnderADecimalComma()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var helper = NewDatabase();
+                helper.DbHelper.ExecuteNonQuery("CREATE TABLE Visits (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, VisitDate DATETIME, Price REAL)");
+                var visits = new RepositoryBase<Visit>(helper, "Visits", "Name, VisitDate, Price", "Name, VisitDate");
+                var visit = new Visit { Name = "a", VisitDate = new DateTime(2026, 12, 14), Price = 1.5 };
+
+                Assert.Equal(1, visits.Add(visit, true));
+                Assert.Equal(1, visits.Add(visit, true));
+                Assert.Equal(1.5, visits.GetById(1).Price);
+
+                var table = visits.Table;
+                table.Rows.Add(null, "b", "15.12.2026", 2.5);
+                visits.BulkInsert(table);
+                Assert.Equal("real", helper.DbHelper.ExecuteScalar("SELECT typeof(Price) FROM Visits WHERE Name = 'b'", CommandType.Text));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

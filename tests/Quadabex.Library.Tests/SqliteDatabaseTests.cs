@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -29,6 +30,10 @@ namespace Quadabex.Library.Tests
             Assert.Equal(1, db.ExecuteNonQuery("INSERT INTO People (Name, Age) VALUES ('Ann', 30)"));
             Assert.Equal("30", db.ExecuteScalar("SELECT Age FROM People", CommandType.Text));
             Assert.Equal("", db.ExecuteScalar("SELECT Age FROM People WHERE Id = 99", CommandType.Text));
+            var ann = new List<CmdParameter> { new CmdParameter { Name = "@name", Value = "Ann" } };
+            Assert.Equal(1, db.ExecuteNonQuery("UPDATE People SET Age = 30 WHERE Name = @name", CommandType.Text, ann));
+            Assert.Equal("30", db.ExecuteScalar("SELECT Age FROM People WHERE Name = @name", CommandType.Text, ann));
+            Assert.Equal(30L, db.RetrieveDataRowFromDB("SELECT Age FROM People WHERE Name = @name", CommandType.Text, ann).Single()["Age"]);
             Assert.Equal("Ann", db.RetrieveDataRowFromDB("SELECT * FROM People").Single()["Name"]);
             Assert.Equal(new[] { "Ann" }, db.RetrieveDataFromDataTable(db.FillData("SELECT Name FROM People"), "Name"));
 
@@ -39,6 +44,8 @@ namespace Quadabex.Library.Tests
             Assert.NotNull(adapter.UpdateCommand);
             Assert.NotNull(adapter.DeleteCommand);
             Assert.Null(db.GetDataAdapterForTable("People", true, true).UpdateCommand);
+            db.ExecuteNonQuery("CREATE TABLE Notes (Text TEXT)");
+            Assert.Equal("Text", db.GetSchemaForTable("Notes").Columns.Cast<DataColumn>().Single().ColumnName);
 
             schema.Rows.Add(null, "O'Neil", 40);
             schema.Rows.Add(null, "Bo", DBNull.Value);

@@ -237,7 +237,8 @@ namespace Quadabex.Library.Datastore.Repository
             switch (type)
             {
                 case "String":
-                    return $"'{data.GetPropertyValue<string>(propertyName)?.Replace("'", "''")}'";
+                    // A null string gives null, which is what Find's null test looks for.
+                    return data.GetPropertyValue<string>(propertyName)?.Replace("'", "''").SurroundWith("'");
                 case "Double":
                     return data.GetPropertyValue<double>(propertyName).ToString();
                 case "Single":
