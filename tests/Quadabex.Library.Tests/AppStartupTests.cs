@@ -91,6 +91,11 @@ namespace Quadabex.Library.Tests
 
             Assert.Equal("1", Scalar(helper, "SELECT count(*) FROM pragma_table_info('Extra') WHERE name = 'Name'"));
             Assert.Equal("1", Scalar(helper, "SELECT count(*) FROM tblSettings"));
+            Assert.Equal("2", Scalar(helper, "SELECT Value FROM tblSettings WHERE Name = 'DatabaseVersion'"));
+
+            // The upgrade to version 2 has run, so a third start has nothing to do.
+            App(kind, helper).InitializeDatabase();
+            Assert.Equal("2", Scalar(helper, "SELECT Value FROM tblSettings WHERE Name = 'DatabaseVersion'"));
         }
 
         [Theory]
@@ -116,6 +121,12 @@ namespace Quadabex.Library.Tests
             app.InitializeDatabase();
             Assert.False(helper.ForceCopy);
             Assert.Equal(3, helper.CopyCalls);
+
+            // The app's own data makes the file larger than the asset, and it is kept.
+            Scalar(helper, "INSERT INTO Names (Name) VALUES (printf('%.10000c', 'x'))");
+            app.InitializeDatabase();
+            Assert.False(helper.ForceCopy);
+            Assert.Equal("1", Scalar(helper, "SELECT count(*) FROM Names"));
         }
 
         [Fact]

@@ -96,9 +96,9 @@ namespace Quadabex.Library.Mobile.Sqlite
                 {
                     var szofDbFile = sqliteFileHelper.DatabaseFileLength;
                     var szOfAssetDb = sqliteFileHelper.DatabaseFileAssetLength;
-                    // Any size difference forces a copy; the zero and smaller checks are already
-                    // covered by the inequality.
-                    sqliteFileHelper.ForceCopy = szofDbFile == 0 || szofDbFile < szOfAssetDb || szofDbFile != szOfAssetDb;
+                    // An empty device file, or one smaller than the bundled asset, forces a copy; a
+                    // larger one holds the app's data and is replaced only for an older version.
+                    sqliteFileHelper.ForceCopy = szofDbFile == 0 || szofDbFile < szOfAssetDb;
                     if (!sqliteFileHelper.ForceCopy)
                     {
                         if (sqliteFileHelper.HasSettingsTable)
@@ -152,6 +152,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                     }
                     else if (dbVer >= 1)
                     {
+                        var upgraded = false;
                         foreach (var item in repoExtensions)
                         {
                             if(item!=null)
@@ -161,11 +162,15 @@ namespace Quadabex.Library.Mobile.Sqlite
                                 // skipped.
                                 var schemaScript = item.SchemaScript(dbVer);
                                  if (schemaScript.HasValue())
+                                {
                                     _dbHelper.DbHelper.ExecuteNonQuery(schemaScript,
                                         cType: CommandType.Text);
+                                    upgraded = true;
+                                }
                             }
                         }
-                       
+                        // The scripts bring the schema to the next version, so they run only once.
+                        if (upgraded) SettingsRepository.Update("DatabaseVersion", (dbVer + 1).ToString());
                     }
                 }
             }

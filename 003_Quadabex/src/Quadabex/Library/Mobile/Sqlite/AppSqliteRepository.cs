@@ -90,9 +90,9 @@ namespace Quadabex.Library.Mobile.Sqlite
                 {
                     var szofDbFile = sqliteFileHelper.DatabaseFileLength;
                     var szOfAssetDb = sqliteFileHelper.DatabaseFileAssetLength;
-                    // Any size difference from the bundled file forces a copy; the zero and
-                    // smaller checks are covered by the inequality.
-                    sqliteFileHelper.ForceCopy = szofDbFile == 0 || szofDbFile < szOfAssetDb || szofDbFile != szOfAssetDb;
+                    // An empty device file, or one smaller than the bundled file, forces a copy; a
+                    // larger one holds the app's data and is replaced only for an older version.
+                    sqliteFileHelper.ForceCopy = szofDbFile == 0 || szofDbFile < szOfAssetDb;
                     if (!sqliteFileHelper.ForceCopy)
                     {
                         if (sqliteFileHelper.HasSettingsTable)
@@ -144,6 +144,7 @@ namespace Quadabex.Library.Mobile.Sqlite
                     }
                     else if (dbVer >= 1)
                     {
+                        var upgraded = false;
                         foreach (var item in repoExtensions)
                         {
                             if(item!=null)
@@ -152,11 +153,15 @@ namespace Quadabex.Library.Mobile.Sqlite
                                 // version.
                                 var schemaScript = item.SchemaScript(dbVer);
                                  if (schemaScript.HasValue())
+                                {
                                     _dbHelper.DbHelper.ExecuteNonQuery(schemaScript,
                                         cType: CommandType.Text);
+                                    upgraded = true;
+                                }
                             }
                         }
-                       
+                        // The scripts bring the schema to the next version, so they run only once.
+                        if (upgraded) SettingsRepository.Update("DatabaseVersion", (dbVer + 1).ToString());
                     }
                 }
             }
