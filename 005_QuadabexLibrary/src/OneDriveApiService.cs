@@ -182,29 +182,29 @@ namespace Quadabex.Library
         /// <returns></returns>
         public Thumbnails GetThumbnails(string path)
         {
-            // This blocks on the request. Only the first thumbnail set is used, and First throws
-            // when the item has no thumbnails.
+            // This blocks on the request. Only the first thumbnail set is used; an item with no
+            // thumbnails, or without one of the sizes, gives empty sizes.
             var items = GraphClient.Drive.Root.ItemWithPath(path).Thumbnails.Request().GetAsync().Result;
 
             var model = new Thumbnails()
             {
                 Large = new Thumbnail()
                 {
-                    Height = items?.First().Large.Height,
-                    Width = items?.First().Large.Width,
-                    Url = items?.First().Large.Url
+                    Height = items?.FirstOrDefault()?.Large?.Height,
+                    Width = items?.FirstOrDefault()?.Large?.Width,
+                    Url = items?.FirstOrDefault()?.Large?.Url
                 },
                 Medium = new Thumbnail()
                 {
-                    Height = items?.First().Medium.Height,
-                    Width = items?.First().Medium.Width,
-                    Url = items?.First().Medium.Url
+                    Height = items?.FirstOrDefault()?.Medium?.Height,
+                    Width = items?.FirstOrDefault()?.Medium?.Width,
+                    Url = items?.FirstOrDefault()?.Medium?.Url
                 },
                 Small = new Thumbnail()
                 {
-                    Height = items?.First().Small.Height,
-                    Width = items?.First().Small.Width,
-                    Url = items?.First().Small.Url
+                    Height = items?.FirstOrDefault()?.Small?.Height,
+                    Width = items?.FirstOrDefault()?.Small?.Width,
+                    Url = items?.FirstOrDefault()?.Small?.Url
                 },
             };
 
@@ -570,9 +570,9 @@ namespace Quadabex.Library
 
                 if (waitToComplete)
                 {
-                    // The check is built from newLocation plus newFileName and loops every 100 ms
+                    // The check is built from newLocation plus the copy's name and loops every 100 ms
                     // until the item exists.
-                    while (!await ExistsAsync(newLocation + "/" + newFileName))
+                    while (!await ExistsAsync(newLocation + "/" + (newFileName ?? currentItem.Name)))
                     {
                         Thread.Sleep(100);
                     }
@@ -761,9 +761,9 @@ namespace Quadabex.Library
 
                 if (! await ExistsAsync(generatePath))
                 {
-                    // The result of CreateFolderAsync is not checked, so a failed step still leads
-                    // to the success message below.
-                    await CreateFolderAsync(parentPath, folders[i]);
+                    // A failed step is returned as it is, with no success message.
+                    var created = await CreateFolderAsync(parentPath, folders[i]);
+                    if (created.Error) return created;
                 }
             }
 
@@ -777,15 +777,16 @@ namespace Quadabex.Library
         /// <summary>
         /// Search for a specific file or folder
         /// </summary>
-        /// <param name="toFind">Search query, special characters including quotation marks must be encoded - visit <a href=" https://docs.microsoft.com/en-us/graph/api/driveitem-search?view=graph-rest-1.0&amp;tabs=http#example-search-option2">page</a></param>
-        /// <returns></returns>
-        public async Task SearchAsync(string toFind)
+        /// <param name="toFind">Text to find in the names of the drive's files and folders, in any case</param>
+        /// <returns>The items whose name holds the text</returns>
+        public async Task<IEnumerable<DriveItem>> SearchAsync(string toFind)
         {
             // Search recursively for this folder's contents and its children
             List<MyFiles> _fileStructure = new List<MyFiles>();
-            // toFind is passed as the path argument, where GetStructureAsync treats any non-null
-            // value as an item id.
-            await GetStructureAsync(toFind, _fileStructure);
+            // The walk starts at the root; the items whose name holds toFind, in any case, are
+            // the result.
+            await GetStructureAsync(null, _fileStructure);
+            return _fileStructure.Select(f => f.Item).Where(i => i.Name.Contains(toFind, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>

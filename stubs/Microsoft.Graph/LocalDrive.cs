@@ -190,11 +190,13 @@ namespace Microsoft.Graph
         }
 
         /// <summary>
-        /// One set, each size pointing at the item itself.
+        /// For a file one set, each size pointing at the file itself; a folder has none.
         /// </summary>
         internal static IList<ThumbnailSet> Thumbnails(string id)
         {
-            var url = new Uri(Full(Existing(id))).AbsoluteUri;
+            var full = Full(Existing(id));
+            if (Directory.Exists(full)) return new List<ThumbnailSet>();
+            var url = new Uri(full).AbsoluteUri;
             return new List<ThumbnailSet> { new ThumbnailSet { Id = "0", Large = new Thumbnail { Url = url }, Medium = new Thumbnail { Url = url }, Small = new Thumbnail { Url = url } } };
         }
     }

@@ -83,8 +83,8 @@ namespace Quadabex.Library.Tests
             Assert.True(folder.HasChildren());
             Assert.Equal("b.txt", _service.GetPathExpandedAsync("a").Result.Children.CurrentPage.Single().Name);
 
-            _service.SearchAsync(folder.Id).Wait();
-            Assert.ThrowsAny<Exception>(() => _service.SearchAsync("missing").Wait());
+            Assert.Equal(new[] { "a/b.txt" }, _service.SearchAsync("B.TXT").Result.Select(i => i.Id));
+            Assert.Empty(_service.SearchAsync("missing").Result);
         }
 
         [Fact]
@@ -158,6 +158,7 @@ namespace Quadabex.Library.Tests
             Assert.Equal(("edit", "organization", "write", expires), (edit.Type, edit.Scope, edit.Roles.Single(), edit.ExpirationDate));
 
             Assert.Equal(fileUri, _service.GetThumbnails("a/b.txt").Large.Url);
+            Assert.Null(_service.GetThumbnails("a").Small.Url);
         }
     }
 }
