@@ -1,5 +1,5 @@
 // Stand-in for the Microsoft.Graph 3.x client library (request-builder API), which no served
-// package provides. It holds only the members that the OneDrive service (005) calls. Every request
+// package provides. It holds only the members that the OneDrive service calls. Every request
 // builds the HttpRequestMessage it stands for, hands it to the IAuthenticationProvider and is
 // refused, as the service answers 401, without a bearer token; then it does the work on a local
 // folder that stands for the signed-in user's OneDrive: the folder named by the environment
