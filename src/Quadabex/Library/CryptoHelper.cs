@@ -23,23 +23,23 @@ namespace Quadabex.Library
             byte[] vectorBytes = Encoding.UTF8.GetBytes(iv);
             byte[] contentBytes = Encoding.UTF8.GetBytes(content);
 
-            byte[] _key = new PasswordDeriveBytes(key, null).GetBytes(32);
+            byte[] keyBytes = new PasswordDeriveBytes(key, null).GetBytes(32);
             using (RijndaelManaged cipher = new RijndaelManaged())
             {
                 cipher.Mode = CipherMode.CBC;
 
-                ICryptoTransform EncryptorTransformer = cipher.CreateEncryptor(_key, vectorBytes);
+                ICryptoTransform encryptorTransform = cipher.CreateEncryptor(keyBytes, vectorBytes);
 
-                using (MemoryStream _memoryStream = new MemoryStream())
+                using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    using (CryptoStream _cryptoStream = new CryptoStream(_memoryStream, EncryptorTransformer, CryptoStreamMode.Write))
+                    using (CryptoStream cryptoStream = new CryptoStream(memoryStream, encryptorTransform, CryptoStreamMode.Write))
                     {
-                        _cryptoStream.Write(contentBytes, 0, contentBytes.Length); //Writing data to Crypto Stream
-                        _cryptoStream.FlushFinalBlock(); //Making final Block of Data
-                        byte[] _cipherTextBytes = _memoryStream.ToArray();
-                        _memoryStream.Close();
-                        _cryptoStream.Close();
-                        return Convert.ToBase64String(_cipherTextBytes);
+                        cryptoStream.Write(contentBytes, 0, contentBytes.Length); //Writing data to Crypto Stream
+                        cryptoStream.FlushFinalBlock(); //Making final Block of Data
+                        byte[] cipherTextBytes = memoryStream.ToArray();
+                        memoryStream.Close();
+                        cryptoStream.Close();
+                        return Convert.ToBase64String(cipherTextBytes);
                     }
                 }
             }
@@ -50,29 +50,29 @@ namespace Quadabex.Library
         /// </summary>
         public static string Decrypt(string encryptedText, string key = __KEY, string iv = __IV)
         {
-            byte[] keyBytes = Encoding.UTF8.GetBytes(iv);
+            byte[] vectorBytes = Encoding.UTF8.GetBytes(iv);
             byte[] encryptedTextBytes = Convert.FromBase64String(encryptedText);
-            byte[] _key = new PasswordDeriveBytes(key, null).GetBytes(32);
+            byte[] keyBytes = new PasswordDeriveBytes(key, null).GetBytes(32);
 
             using (RijndaelManaged rijndaelManaged = new RijndaelManaged())
             {
                 rijndaelManaged.Mode = CipherMode.CBC;
 
-                ICryptoTransform decryptorTransform = rijndaelManaged.CreateDecryptor(_key, keyBytes);
+                ICryptoTransform decryptorTransform = rijndaelManaged.CreateDecryptor(keyBytes, vectorBytes);
 
-                using (MemoryStream _memoryStream = new MemoryStream(encryptedTextBytes))
+                using (MemoryStream memoryStream = new MemoryStream(encryptedTextBytes))
                 {
-                    using (CryptoStream _cryptoStream = new CryptoStream(_memoryStream, decryptorTransform, CryptoStreamMode.Read))
+                    using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptorTransform, CryptoStreamMode.Read))
                     {
                         byte[] plainTextBytes = new byte[encryptedTextBytes.Length];
                         int decryptedByteCount = 0;
                         int bytesRead;
-                        while ((bytesRead = _cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                        while ((bytesRead = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
                         {
                             decryptedByteCount += bytesRead;
                         }
-                        _memoryStream.Close();
-                        _cryptoStream.Close();
+                        memoryStream.Close();
+                        cryptoStream.Close();
                         return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
                     }
                 }

@@ -782,11 +782,11 @@ namespace Quadabex.Library
         public async Task<IEnumerable<DriveItem>> SearchAsync(string toFind)
         {
             // Search recursively for this folder's contents and its children
-            List<MyFiles> _fileStructure = new List<MyFiles>();
+            List<MyFiles> fileStructure = new List<MyFiles>();
             // The walk starts at the root; the items whose name holds toFind, in any case, are
             // the result.
-            await GetStructureAsync(null, _fileStructure);
-            return _fileStructure.Select(f => f.Item).Where(i => i.Name.Contains(toFind, StringComparison.OrdinalIgnoreCase)).ToList();
+            await GetStructureAsync(null, fileStructure);
+            return fileStructure.Select(f => f.Item).Where(i => i.Name.Contains(toFind, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>

@@ -244,7 +244,7 @@ namespace Quadabex.Library
 
             // The token file is written before the in-memory fields are updated.
             if (SerializeToken && authResult != null)
-                SerializeMe(authResult.AccessToken, authResult.ExpiresOn);
+                SerializeTokenToFile(authResult.AccessToken, authResult.ExpiresOn);
 
             accessToken = authResult.AccessToken;
             expiration = authResult.ExpiresOn;
@@ -255,7 +255,7 @@ namespace Quadabex.Library
         /// </summary>
         /// <param name="accessToken">The access token.</param>
         /// <param name="expires">When the token will expire.</param>
-        private void SerializeMe(string accessToken, DateTimeOffset expires)
+        private void SerializeTokenToFile(string accessToken, DateTimeOffset expires)
         {
             //save in file
             var model = new OneDriveTokenModel()

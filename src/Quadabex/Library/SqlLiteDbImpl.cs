@@ -243,10 +243,10 @@ namespace Quadabex.Library
                 _sqlConnection.Open();
                 SQLiteDataReader sqlResult = cmd.ExecuteReader();
 
-                DataTable reader = new DataTable();
-                reader.Load(sqlResult);
+                DataTable table = new DataTable();
+                table.Load(sqlResult);
 
-                foreach (DataRow row in reader.Rows)
+                foreach (DataRow row in table.Rows)
                 {
                     dtResult.Add(row);
                 }

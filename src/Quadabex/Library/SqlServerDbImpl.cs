@@ -148,7 +148,7 @@ namespace Quadabex.Library
                 // A fallback that reads column 0 of the first row through a reader. It is used
                 // when ExecuteScalar throws, and leaves the result empty when there are no rows.
                 // The reader is closed when it returns, so output parameters can be read after it.
-                Action dynEx = () =>
+                Action readFirstColumn = () =>
                 {
                     using SqlDataReader sqlResultReader = cmd.ExecuteReader();
                     if (sqlResultReader.HasRows)
@@ -175,7 +175,7 @@ namespace Quadabex.Library
                 catch (Exception e)
                 {
                     PjUtility.Log("Failed to fetch from scalar object due to [" + e.Message + "]");
-                    dynEx();
+                    readFirstColumn();
                 }
 
                 if (cType == CommandType.StoredProcedure) UpdateCommandToParameters(cmd, parameters);
@@ -233,10 +233,10 @@ namespace Quadabex.Library
                 _sqlConnection.Open();
                 SqlDataReader sqlResult = cmd.ExecuteReader();
 
-                DataTable reader = new DataTable();
-                reader.Load(sqlResult);
+                DataTable table = new DataTable();
+                table.Load(sqlResult);
 
-                foreach (DataRow row in reader.Rows)
+                foreach (DataRow row in table.Rows)
                 {
                     dtResult.Add(row);
                 }

@@ -319,11 +319,11 @@ namespace Quadabex.Library
             {
                 // Uses a command and reader rather than an adapter; Load fills the table with
                 // columns and rows.
-                var da = new SqliteCommand(commandtext, _sqlConnection) { CommandTimeout = 0 };
+                var command = new SqliteCommand(commandtext, _sqlConnection) { CommandTimeout = 0 };
 
                 _sqlConnection.Open();
 
-                using (var dr = da.ExecuteReader())
+                using (var dr = command.ExecuteReader())
                 {                    
                     dt.Load(dr);
                 }

@@ -50,13 +50,13 @@ public partial class PjUtilityEx : PjUtility
         {
             // Returns an empty dictionary, not null, when the assembly is null or has no config.
             Dictionary<string, string> dataDict = [];
-            var customAssesmblyConfig = LoadConfiguration(assembly);
-            customAssesmblyConfig?.AppSettings.Settings.AllKeys.Iter(k =>
+            var customAssemblyConfig = LoadConfiguration(assembly);
+            customAssemblyConfig?.AppSettings.Settings.AllKeys.Iter(k =>
             {
-                Runtime.Logger.Log($"Reading AppSettings from custom project level[{assembly.ManifestModule.Name}] : Key: {k}, Value: {customAssesmblyConfig.AppSettings.Settings[k].Value}", null);
+                Runtime.Logger.Log($"Reading AppSettings from custom project level[{assembly.ManifestModule.Name}] : Key: {k}, Value: {customAssemblyConfig.AppSettings.Settings[k].Value}", null);
                 // Keys are taken in AllKeys order, so a later duplicate key overwrites the earlier
                 // value.
-                dataDict.AddOrUpdate(k, customAssesmblyConfig.AppSettings.Settings[k].Value);
+                dataDict.AddOrUpdate(k, customAssemblyConfig.AppSettings.Settings[k].Value);
             });
             return dataDict;
         }
