@@ -1,12 +1,12 @@
 namespace Quadabex.Library;
 
-using global::System.Collections.Generic;
-using global::System.Collections.Specialized;
-using global::System.Configuration;
-using global::System.IO;
-using global::System.Linq;
-using global::System.Reflection;
-using global::System.Xml;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
 
 #nullable enable
 
@@ -36,9 +36,9 @@ public static class ConfigurationExtensions
         var ifaceName = typeof(IConfigurationSectionHandler).Assembly.GetName().FullName;
         // A .NET Framework assembly name such as "System" does not load here; the handler of that
         // name is then taken from the assembly that holds IConfigurationSectionHandler.
-        var handlerType = global::System.Type.GetType(sectionTypeName)
-            ?? global::System.Type.GetType(sectionTypeName.Split(',')[0].Trim() + ", " + ifaceName, true)!;
-        var handler = (IConfigurationSectionHandler)global::System.Activator.CreateInstance(handlerType)!;
+        var handlerType = System.Type.GetType(sectionTypeName)
+            ?? System.Type.GetType(sectionTypeName.Split(',')[0].Trim() + ", " + ifaceName, true)!;
+        var handler = (IConfigurationSectionHandler)System.Activator.CreateInstance(handlerType)!;
         return handler.Create(null, null, xmlDocument.DocumentElement);
     }
 

@@ -70,16 +70,9 @@ namespace Quadabex.Library
                  
         private void CreateConnection(string connectionString)
         {
-            try
-            {
-                _msaccessConnection = new OdbcConnection(connectionString);
-                _msaccessConnection.Open();
-                _msaccessConnection.Close();                
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            _msaccessConnection = new OdbcConnection(connectionString);
+            _msaccessConnection.Open();
+            _msaccessConnection.Close();
         }
 
         public void Dispose()

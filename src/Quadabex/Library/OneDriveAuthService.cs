@@ -1,6 +1,5 @@
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
-using Quadabex.Library;
 using System;
 using System.Collections.Generic;
 using System.IO;

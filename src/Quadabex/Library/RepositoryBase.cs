@@ -168,7 +168,7 @@ namespace Quadabex.Library
                 if (_dbHelper.DbHelper.DatabaseType == DatabaseType.SqLite)
                 {
                     var sqliteInsertStatement = @"INSERT INTO " + _tableName + @"
-                        (" + string.Join(",", _insertColumnCollection.Select(s => s)) + @") 
+                        (" + string.Join(",", _insertColumnCollection) + @") 
                         VALUES 
                         (" + string.Join(",", _insertColumnCollection.Select(s => GetPropertyValue(data, s, true, "'"))) + ");";
 
@@ -179,7 +179,7 @@ namespace Quadabex.Library
                 else
                 {
                     var insertStatement = @"INSERT INTO " + _tableName + @"
-                        (" + string.Join(",", _insertColumnCollection.Select(s => s)) + @") 
+                        (" + string.Join(",", _insertColumnCollection) + @") 
                         VALUES 
                         (" + string.Join(",", _insertColumnCollection.Select(s => "@" + s)) + "); " +
                             (_dbHelper.DbHelper.DatabaseType == DatabaseType.SqLite ? "select last_insert_rowid()" :

@@ -1,13 +1,11 @@
 namespace Quadabex.Library.Extended;
 
-using global::Quadabex.Library;
-
-using global::System.Collections.Concurrent;
-using global::System.Collections.Generic;
-using global::System.Configuration;
-using global::System.Linq;
-using global::System.Reflection;
-using global::System.Threading.Tasks;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 
 #nullable enable
 

@@ -140,7 +140,7 @@ namespace Quadabex.Library.Datastore.Repository
             if (exists == null || exists.IsEmpty())
             {
                 insertQry = $"INSERT INTO {_tableName} (" +
-                            $"{string.Join(",", _insertColumnCollection.Select(s => $"{s}"))}) " +
+                            $"{string.Join(",", _insertColumnCollection)}) " +
                             $"VALUES ({string.Join(", ", _insertColumnCollection.Select(s => "?"))})";
                 // ExecuteAsync returns the number of rows changed, so the new row's id is read
                 // after the insert.
@@ -246,11 +246,9 @@ namespace Quadabex.Library.Datastore.Repository
                 case "Boolean":
                     return $"'{data.GetPropertyValue<bool>(propertyName)}'";
                 case "Decimal":
-                    var decimalValue = data.GetPropertyValue<decimal>(propertyName);
-                    return decimalValue.ToString();
+                    return data.GetPropertyValue<decimal>(propertyName).ToString();
                 case "Int32":
-                    var intValue = data.GetPropertyValue<int>(propertyName);
-                    return intValue.ToString();
+                    return data.GetPropertyValue<int>(propertyName).ToString();
                 case "Int64":
                     return data.GetPropertyValue<long>(propertyName).ToString();
                 case "DateTime":

@@ -1,15 +1,15 @@
 namespace Quadabex.Library.Extended.Helpers;
-using global::Ionic.Zip;
+using Ionic.Zip;
 
-using global::System;
-using global::System.Collections.Generic;
-using global::System.IO;
-using global::System.IO.Compression;
-using global::System.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
 
 using ICSharpCode.SharpZipLib.BZip2;
 
-using ZipFile = global::Ionic.Zip.ZipFile;
+using ZipFile = Ionic.Zip.ZipFile;
 
 /// <summary>
 /// Output folders are named after the archive without its extension and sit beside it; any existing
@@ -37,7 +37,7 @@ public class IoHelperExtended
         zip.Encryption = EncryptionAlgorithm.WinZipAes256;
         zip.Password = password;
         // Favours speed over size.
-        zip.CompressionLevel = global::Ionic.Zlib.CompressionLevel.BestSpeed;
+        zip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestSpeed;
         zip.AddDirectory(sourceFolder);
         zip.Save(zipFilePath);
     }
@@ -123,7 +123,7 @@ public class IoHelperExtended
         PjUtility.Runtime.Logger.Log("Extracting zip contents " + zipfile + " to " + outFolder);
         // Any other extension is treated as a zip; extraction throws if a target file already
         // exists.
-        global::System.IO.Compression.ZipFile.ExtractToDirectory(zipfile, outFolder);
+        System.IO.Compression.ZipFile.ExtractToDirectory(zipfile, outFolder);
         return outFolder;
     }
 }
