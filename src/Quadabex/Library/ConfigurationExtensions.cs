@@ -33,11 +33,11 @@ public static class ConfigurationExtensions
         var xmlDocument = new XmlDocument();
         xmlDocument.Load(XmlReader.Create(new StringReader(sectionXml)));
         var sectionTypeName = section.SectionInformation.Type;
-        var ifaceName = typeof(IConfigurationSectionHandler).Assembly.GetName().FullName;
+        var ifaceAssemblyName = typeof(IConfigurationSectionHandler).Assembly.GetName().FullName;
         // A .NET Framework assembly name such as "System" does not load here; the handler of that
         // name is then taken from the assembly that holds IConfigurationSectionHandler.
         var handlerType = System.Type.GetType(sectionTypeName)
-            ?? System.Type.GetType(sectionTypeName.Split(',')[0].Trim() + ", " + ifaceName, true)!;
+            ?? System.Type.GetType(sectionTypeName.Split(',')[0].Trim() + ", " + ifaceAssemblyName, true)!;
         var handler = (IConfigurationSectionHandler)System.Activator.CreateInstance(handlerType)!;
         return handler.Create(null, null, xmlDocument.DocumentElement);
     }

@@ -213,7 +213,7 @@ namespace Quadabex.Library
         /// </summary>
         public List<DataRow> RetrieveDataRowFromDB(string queryOrProc, CommandType cType = CommandType.Text, List<CmdParameter> parameters = null)
         {
-            List<DataRow> dtResult = new List<DataRow>();
+            List<DataRow> rows = new List<DataRow>();
 
             try
             {
@@ -248,7 +248,7 @@ namespace Quadabex.Library
 
                 foreach (DataRow row in table.Rows)
                 {
-                    dtResult.Add(row);
+                    rows.Add(row);
                 }
             }
             catch (Exception e)
@@ -260,7 +260,7 @@ namespace Quadabex.Library
             {
                 if (_sqlConnection.State != ConnectionState.Closed) _sqlConnection.Close();
             }
-            return dtResult;
+            return rows;
         }
 
         /// <summary>

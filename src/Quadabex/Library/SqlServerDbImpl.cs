@@ -203,7 +203,7 @@ namespace Quadabex.Library
 
         public List<DataRow> RetrieveDataRowFromDB(string queryOrProc, CommandType cType = CommandType.Text, List<CmdParameter> parameters = null)
         {
-            List<DataRow> dtResult = new List<DataRow>();
+            List<DataRow> rows = new List<DataRow>();
 
             try
             {
@@ -238,7 +238,7 @@ namespace Quadabex.Library
 
                 foreach (DataRow row in table.Rows)
                 {
-                    dtResult.Add(row);
+                    rows.Add(row);
                 }
 
                 // Output parameters are copied back only after the reader has been fully loaded
@@ -254,7 +254,7 @@ namespace Quadabex.Library
             {
                 if (_sqlConnection.State != ConnectionState.Closed) _sqlConnection.Close();
             }
-            return dtResult;
+            return rows;
         }
 
         public void Dispose()

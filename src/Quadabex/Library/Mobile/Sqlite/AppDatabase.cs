@@ -1,8 +1,3 @@
-#region
-
-
-#endregion
-
 namespace Quadabex.Library.Mobile.Sqlite
 {
     /// <summary>
